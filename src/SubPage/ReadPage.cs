@@ -108,6 +108,25 @@ namespace WpfUsbDfu.SubPage
             DataContext = new Read8BitVM(Address.Text, DataLength.Text, false);
         }
 
+        /// <summary>
+        /// 读取按钮：按当前选择的位宽重新读取
+        /// </summary>
+        private void BtnRead_Click(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is Read8BitVM)
+            {
+                Radioitem_Bit8(sender, e);
+            }
+            else if (DataContext is Read16BitVM)
+            {
+                Radioitem_Bit16(sender, e);
+            }
+            else
+            {
+                Radioitem_Bit32(sender, e);
+            }
+        }
+
         #endregion
 
 

@@ -22,7 +22,8 @@ namespace WpfUsbDfu.Controls
             InitializeComponent();
             this.AddControls();
             this.SetLanguage();
-            // This is a static event, so the handler is invoked on each language change.
+            // This is a static event, so the handler is invoked on each language change while the
+            // control is loaded.
             LanguageSelectWindows.LanguageEvent += SetLanguage;
         }
 
@@ -197,6 +198,11 @@ namespace WpfUsbDfu.Controls
         // 初始化
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
+            // Unloaded released the static language event: it is taken up again, and a language
+            // chosen meanwhile is applied.
+            LanguageSelectWindows.LanguageEvent -= SetLanguage;
+            LanguageSelectWindows.LanguageEvent += SetLanguage;
+            SetLanguage();
             // With no open device handle, reading the option bytes on load is skipped.
             if (MainWindowViewModel.Pointer == IntPtr.Zero)
             {
@@ -208,6 +214,15 @@ namespace WpfUsbDfu.Controls
                 return;
             }
             InitView();
+        }
+
+        /// <summary>
+        /// Releases the static language event, which would otherwise keep this control alive after
+        /// it is navigated away from.
+        /// </summary>
+        private void Page_Unloaded(object sender, RoutedEventArgs e)
+        {
+            LanguageSelectWindows.LanguageEvent -= SetLanguage;
         }
         // OB读取
         private void BtnRead_Click(object sender, RoutedEventArgs e)

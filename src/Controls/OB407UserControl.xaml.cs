@@ -197,6 +197,11 @@ namespace WpfUsbDfu.Controls
         // 加载页面时执行
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
+            // Unloaded released the static language event: it is taken up again, and a language
+            // chosen meanwhile is applied.
+            LanguageSelectWindows.LanguageEvent -= SetLanguage;
+            LanguageSelectWindows.LanguageEvent += SetLanguage;
+            SetLanguage();
             // No open device, so there is nothing to read.
             if (MainWindowViewModel.Pointer == IntPtr.Zero)
             {
@@ -206,6 +211,15 @@ namespace WpfUsbDfu.Controls
                 if (!MainWindowViewModel.DeviceName.Equals("APM32F407")) return;
                 InitView();
             }
+        }
+
+        /// <summary>
+        /// Releases the static language event, which would otherwise keep this control alive after
+        /// it is navigated away from.
+        /// </summary>
+        private void Page_Unloaded(object sender, RoutedEventArgs e)
+        {
+            LanguageSelectWindows.LanguageEvent -= SetLanguage;
         }
 
         private void BtnRead_Click(object sender, RoutedEventArgs e)

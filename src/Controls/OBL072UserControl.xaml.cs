@@ -259,6 +259,11 @@ namespace WpfUsbDfu.Controls
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
+            // Unloaded released the static language event: it is taken up again, and a language
+            // chosen meanwhile is applied.
+            LanguageSelectWindows.LanguageEvent -= SetLanguage;
+            LanguageSelectWindows.LanguageEvent += SetLanguage;
+            SetLanguage();
             // Nothing is read when no device is open or the device is not APM32L072.
             if (MainWindowViewModel.Pointer == IntPtr.Zero)
             {
@@ -269,6 +274,15 @@ namespace WpfUsbDfu.Controls
                 return;
             }
             InitView();
+        }
+
+        /// <summary>
+        /// Releases the static language event, which would otherwise keep this control alive after
+        /// it is navigated away from.
+        /// </summary>
+        private void Page_Unloaded(object sender, RoutedEventArgs e)
+        {
+            LanguageSelectWindows.LanguageEvent -= SetLanguage;
         }
 
         /// <summary>

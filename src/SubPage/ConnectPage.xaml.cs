@@ -45,8 +45,8 @@ namespace WpfUsbDfu.SubPage
             // This replaces the field's initial instance. CmbPort_SelectionChanged and
             // BtnConnect_Click then work on this new instance.
             VM = new DeviceViewModel();
-            // Both events are static, so they keep this page referenced. Each new ConnectPage adds
-            // one more handler.
+            // This event is static and kept, so it keeps this page referenced. Each new ConnectPage
+            // adds one more handler. The language event below is released while unloaded.
             USBDeviceUtils.LoseDeviceEvent += LoseDevice;
             // The shared device list is only re-enumerated when it is empty. Returning to this
             // page reuses the earlier search.
@@ -119,6 +119,11 @@ namespace WpfUsbDfu.SubPage
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
+            // Unloaded released the static language event: it is taken up again, and a language
+            // chosen meanwhile is applied.
+            Controls.LanguageSelectWindows.LanguageEvent -= SetLanguage;
+            Controls.LanguageSelectWindows.LanguageEvent += SetLanguage;
+            SetLanguage();
 
             // The page can be shown again while still connected, so the locked UI state is
             // restored here.
@@ -132,6 +137,15 @@ namespace WpfUsbDfu.SubPage
                 BtnSearch.Background = Brushes.Gray;
             }
             AddDeviceToCmb();
+        }
+
+        /// <summary>
+        /// Releases the static language event, which would otherwise keep this page alive after
+        /// it is navigated away from.
+        /// </summary>
+        private void Page_Unloaded(object sender, RoutedEventArgs e)
+        {
+            Controls.LanguageSelectWindows.LanguageEvent -= SetLanguage;
         }
 
         /// <summary>

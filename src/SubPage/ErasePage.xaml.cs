@@ -73,6 +73,29 @@ namespace WpfUsbDfu.SubPage
             Resources.MergedDictionaries.Add(languageDict);
         }
 
+        private void Page_Loaded(object sender, RoutedEventArgs e)
+        {
+            // Without a connection the constructor set no DataContext and took no language event.
+            if (DataContext == null)
+            {
+                return;
+            }
+            // Unloaded released the static language event: it is taken up again, and a language
+            // chosen meanwhile is applied.
+            Controls.LanguageSelectWindows.LanguageEvent -= SetLanguage;
+            Controls.LanguageSelectWindows.LanguageEvent += SetLanguage;
+            SetLanguage();
+        }
+
+        /// <summary>
+        /// Releases the static language event, which would otherwise keep this page alive after
+        /// it is navigated away from.
+        /// </summary>
+        private void Page_Unloaded(object sender, RoutedEventArgs e)
+        {
+            Controls.LanguageSelectWindows.LanguageEvent -= SetLanguage;
+        }
+
         /// <summary>
         /// 初始化
         /// </summary>
@@ -123,6 +146,7 @@ namespace WpfUsbDfu.SubPage
         private void btnErase_Click(object sender, RoutedEventArgs e)
         {
             LdErase.Visibility = Visibility.Visible;
+            LdErase.IsRunning = true;
             List<string> address = new List<string>();
             // The addresses are read on the UI thread, because the check boxes cannot be touched
             // from the worker.
@@ -143,8 +167,9 @@ namespace WpfUsbDfu.SubPage
                 }
                 Dispatcher.Invoke(() =>
                 {
-                    // Only the spinner animation stops here. The control stays visible.
+                    // The spinner stops and is hidden until the next erase shows and restarts it.
                     LdErase.IsRunning = false;
+                    LdErase.Visibility = Visibility.Hidden;
                 });
                 if (isSuccess)
                 {
@@ -227,6 +252,7 @@ namespace WpfUsbDfu.SubPage
         private void btnAllErase_Click(object sender, RoutedEventArgs e)
         {
             LdErase.Visibility = Visibility.Visible;
+            LdErase.IsRunning = true;
             // Erasing the whole chip runs off the UI thread, so the window stays responsive while
             // the device works.
             new Thread(() =>
@@ -235,6 +261,7 @@ namespace WpfUsbDfu.SubPage
                 Dispatcher.Invoke(() =>
                 {
                     LdErase.IsRunning = false;
+                    LdErase.Visibility = Visibility.Hidden;
                 });
                 if (result)
                 {

@@ -226,6 +226,11 @@ namespace WpfUsbDfu.SubPage
         /// </summary>
         private void ReadPage_OnLoaded(object sender, RoutedEventArgs e)
         {
+            // Unloaded released the static language event: it is taken up again, and a language
+            // chosen meanwhile is applied.
+            LanguageSelectWindows.LanguageEvent -= SetLanguage;
+            LanguageSelectWindows.LanguageEvent += SetLanguage;
+            SetLanguage();
             // Column 0 holds the row addresses. If no columns exist yet at load time, the colour
             // is not applied.
             if (DgReadData.Columns.Count > 0)
@@ -235,6 +240,15 @@ namespace WpfUsbDfu.SubPage
             }
         }
 
+        /// <summary>
+        /// Releases the static language event, which would otherwise keep this page alive after
+        /// it is navigated away from.
+        /// </summary>
+        private void ReadPage_OnUnloaded(object sender, RoutedEventArgs e)
+        {
+            LanguageSelectWindows.LanguageEvent -= SetLanguage;
+        }
+
 
 
         /// <summary>
@@ -242,6 +256,11 @@ namespace WpfUsbDfu.SubPage
         /// </summary>
         private void DgReadData_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
+            // A cancelled edit (Esc) is not written to the device.
+            if (e.EditAction == DataGridEditAction.Cancel)
+            {
+                return;
+            }
             string text = (e.EditingElement as System.Windows.Controls.TextBox).Text;
             // More than 8 hex digits would exceed one 32-bit word.
             if (text.Length > 8)
@@ -268,7 +287,7 @@ namespace WpfUsbDfu.SubPage
             }
 
             //最后判断是否为 16 进制数
-            Regex hexReg = new Regex("[A-Fa-f0-9]+$");
+            Regex hexReg = new Regex("^[A-Fa-f0-9]+$");
             // Each two-character byte is checked before any device access. A rejected edit puts
             // back the text captured in BeginningEdit.
             for (int i = 0; i < text.Length; i += 2)
@@ -526,14 +545,14 @@ namespace WpfUsbDfu.SubPage
                     //重构数据操作后，并没有执行擦除过程
                     if (tempArray.Length != 0)
                     {
-                        // ========= 分包发送
-                        int nbSplit = arrayLength / packageSize;
+                        // ========= 分包发送，最后一包为余下的字节
+                        int nbSplit = (arrayLength + packageSize - 1) / packageSize;
                         for (int loop = 0; loop < nbSplit; loop++)
                         {
                             // ========= 分包
-                            byte[] dataArray = new byte[packageSize];
+                            byte[] dataArray = new byte[Math.Min(packageSize, arrayLength - loop * packageSize)];
 
-                            for (int loop2 = 0; loop2 < packageSize; loop2++)
+                            for (int loop2 = 0; loop2 < dataArray.Length; loop2++)
                                 dataArray[loop2] = tempArray[loop * packageSize + loop2];
 
                             //写入页

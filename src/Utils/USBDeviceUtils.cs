@@ -123,9 +123,10 @@ namespace WpfUsbDfu.Utils
                     controlPipeReq.Function = (byte)DataInteraction.USBD_FUNCTION.USBD_FUNCTION_USB_REQUEST;
                     controlPipeReq.Direction = 1;
                     controlPipeReq.Request = (byte)Request.DFU_UPLOAD;
-                    // The block number starts at index (2 by default) and grows by one per chunk,
-                    // so each UPLOAD request carries a distinct wValue.
-                    controlPipeReq.Value = (ushort)(index + i);
+                    // The device reads at the address pointer plus (block number - 2) chunks. A
+                    // chunk that has just set its own address keeps block number index (2 by
+                    // default); without an address the block number grows by one per chunk.
+                    controlPipeReq.Value = (ushort)(string.IsNullOrEmpty(addressStr) ? index + i : index);
                     controlPipeReq.Index = 0;
                     controlPipeReq.Length = (ushort)curCount;
 
@@ -745,6 +746,8 @@ namespace WpfUsbDfu.Utils
                 if (dfustatus.bState == (byte)State.DfuError)
                 {
                     ClearStatus(hdevice);
+                    // The device refused the erase, so it fails.
+                    status = false;
                 }
                 else
                 {
@@ -756,8 +759,7 @@ namespace WpfUsbDfu.Utils
                 Marshal.FreeHGlobal(ptrTemp);
             }
 
-            // Only the transfer status decides the result; a DfuError reached while polling is
-            // cleared but not reported.
+            // A failed transfer or a DfuError reached while polling fails the erase.
             if (!status)
             {
                 return false;
@@ -812,6 +814,8 @@ namespace WpfUsbDfu.Utils
                 if (dfustatus.bState == (byte)State.DfuError)
                 {
                     ClearStatus(hdevice);
+                    // The device refused the erase, so it fails.
+                    status = false;
                 }
                 else
                 {

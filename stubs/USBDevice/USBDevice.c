@@ -7,7 +7,8 @@
  * Requests (DfuSe): DNLOAD block 0 carries a command (0x21 + address: set the address pointer;
  * 0x41 + address: erase the page or sector holding it; 0x41 alone: mass erase; 0x92: read
  * unprotect), DNLOAD block 2 and up writes at the address pointer, a zero-length DNLOAD leaves DFU,
- * UPLOAD reads at the address pointer; GETSTATUS, CLRSTATUS and ABORT drive the DFU state.
+ * UPLOAD block n reads at the address pointer plus (n - 2) times its length; GETSTATUS, CLRSTATUS
+ * and ABORT drive the DFU state.
  * A chip whose RDP byte is not 0xAA is read-protected: it answers every command but 0x92 with
  * dfuERROR and status 11.
  *
@@ -274,7 +275,7 @@ EXPORT int USBDevice_ControlPipeRequest(intptr_t handle, CONTROLPIPE_REQ *req, u
     }
 
     if (req->Request == DFU_UPLOAD && req->Direction == 1 && req->Value >= 2) {
-        uint8_t *source = memory(chip, chip->pointer, req->Length);
+        uint8_t *source = memory(chip, chip->pointer + (req->Value - 2u) * req->Length, req->Length);
         if (is_protected(chip) || source == NULL) {
             return 0;
         }

@@ -121,6 +121,7 @@ namespace WpfUsbDfu.Tests
             Assert.True(USBDeviceUtils.Protect);
             Assert.Empty(new Read32BitVM("0x08000000", "0x10").Rows);
             Assert.False(USBDeviceUtils.DfuDnload("0x08000000", new byte[16]));
+            Assert.False(USBDeviceUtils.EraseAll(MainWindowViewModel.Pointer));
 
             int unprotected = 0;
             USBDeviceUtils.Handle onUnprotect = () => unprotected++;

@@ -6,16 +6,8 @@ using System.Windows.Media;
 using Microsoft.Win32;
 using System.IO;
 using System.Text;
-using System.CodeDom.Compiler;
-using System.Diagnostics.CodeAnalysis;
 using System.Resources;
-using System.Runtime.CompilerServices;
-using System.Windows.Automation;
 using System.Windows.Controls.Primitives;
-using System.Windows.Markup;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
-using WpfUsbDfu;
 using WpfUsbDfu.ViewModels;
 using WpfUsbDfu.Models;
 using WpfUsbDfu.Utils;
@@ -27,7 +19,7 @@ namespace WpfUsbDfu.SubPage
     /// <summary>
     /// ReadPage.xaml 的交互逻辑
     /// </summary>
-    public partial class ReadPage : System.Windows.Controls.Page
+    public partial class ReadPage : Page
     {
         /// <summary>
         /// Holds the cell text from the moment editing began. It is empty until the first edit.
@@ -43,7 +35,7 @@ namespace WpfUsbDfu.SubPage
 
             // Without an open device the page stops here, leaving the fields empty and no
             // DataContext set.
-            if (MainWindowViewModel.Pointer == System.IntPtr.Zero || MainWindowViewModel.DeviceName == null)
+            if (MainWindowViewModel.Pointer == IntPtr.Zero || MainWindowViewModel.DeviceName == null)
             {
                 MessageShows.MessageShowsError(MainWindow.rm.GetString("DeviceError1"));
                 return;
@@ -55,7 +47,7 @@ namespace WpfUsbDfu.SubPage
             if (String.IsNullOrEmpty(DataLength.Text)) DataLength.Text = "0x400";
 
             //默认为 32 位
-            this.Radio32.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+            this.Radio32.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             // The Click raised above has already set a 32-bit view model. This assignment replaces
             // it with a second one built from the same fields.
             this.DataContext = new Read32BitVM(Address.Text, DataLength.Text);
@@ -73,12 +65,12 @@ namespace WpfUsbDfu.SubPage
             ResourceDictionary lan = new ResourceDictionary();
             if (MainWindowViewModel.isEnglish)
             {
-                lan.Source = new System.Uri("pack://application:,,,/Language/EnglishLanguage.xaml", System.UriKind.Absolute);
+                lan.Source = new Uri("pack://application:,,,/Language/EnglishLanguage.xaml", UriKind.Absolute);
                 MainWindow.rm = new ResourceManager(typeof(EnglishText));
             }
             else
             {
-                lan.Source = new System.Uri("pack://application:,,,/Language/ChineseLanguage.xaml", System.UriKind.Absolute);
+                lan.Source = new Uri("pack://application:,,,/Language/ChineseLanguage.xaml", UriKind.Absolute);
                 MainWindow.rm = new ResourceManager(typeof(ChineseText));
             }
             Resources.MergedDictionaries.Add(lan);
@@ -261,12 +253,12 @@ namespace WpfUsbDfu.SubPage
             {
                 return;
             }
-            string text = (e.EditingElement as System.Windows.Controls.TextBox).Text;
+            string text = (e.EditingElement as TextBox).Text;
             // More than 8 hex digits would exceed one 32-bit word.
             if (text.Length > 8)
             {
                 MessageShows.MessageShowsError(MainWindow.rm.GetString("Error4"));
-                (e.EditingElement as System.Windows.Controls.TextBox).Text = beginText;
+                (e.EditingElement as TextBox).Text = beginText;
                 return;
             }
 
@@ -296,7 +288,7 @@ namespace WpfUsbDfu.SubPage
                 if (!hexReg.IsMatch(temp))
                 {
                     MessageShows.MessageShowsError(MainWindow.rm.GetString("Error5"));
-                    (e.EditingElement as System.Windows.Controls.TextBox).Text = beginText;
+                    (e.EditingElement as TextBox).Text = beginText;
                     return;
                 }
             }

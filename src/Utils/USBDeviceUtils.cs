@@ -137,7 +137,7 @@ namespace WpfUsbDfu.Utils
                         return new byte[0];
                     }
 
-                    DfuStatusStruct dfuStatus = new DfuStatusStruct();
+                    DfuStatus dfuStatus = new DfuStatus();
                     int tryCount = 0;
                     do
                     {
@@ -312,7 +312,7 @@ namespace WpfUsbDfu.Utils
         /// <returns>运行结果</returns>
         public static bool RunProgame(IntPtr hdevice, string address)
         {
-            DfuStatusStruct dfustatus = new DfuStatusStruct();
+            DfuStatus dfustatus = new DfuStatus();
 
             if (!string.IsNullOrEmpty(address))
             {
@@ -414,7 +414,7 @@ namespace WpfUsbDfu.Utils
             {
                 Marshal.Copy(bytes, 0, ptrTemp, bytes.Length);
 
-                DfuStatusStruct dfustatus = new DfuStatusStruct();
+                DfuStatus dfustatus = new DfuStatus();
                 DataInteraction.CONTROLPIPE_REQ controlPipeReq = new DataInteraction.CONTROLPIPE_REQ();
                 controlPipeReq.Function = (byte)DataInteraction.USBD_FUNCTION.USBD_FUNCTION_USB_REQUEST;
                 controlPipeReq.Direction = 0;
@@ -504,7 +504,7 @@ namespace WpfUsbDfu.Utils
                 return false;
             }
 
-            DfuStatusStruct dfustatus = new DfuStatusStruct();
+            DfuStatus dfustatus = new DfuStatus();
             int tryCount = 0;
             while (true)
             {
@@ -547,7 +547,7 @@ namespace WpfUsbDfu.Utils
                 return false;
             }
 
-            DfuStatusStruct dfustatus = new DfuStatusStruct();
+            DfuStatus dfustatus = new DfuStatus();
             int tryCount = 0;
             while (true)
             {
@@ -631,7 +631,7 @@ namespace WpfUsbDfu.Utils
                     Marshal.FreeHGlobal(ptrTemp);
                 }
 
-                DfuStatusStruct dfustatus = new DfuStatusStruct();
+                DfuStatus dfustatus = new DfuStatus();
                 int tryCount = 0;
                 while (true)
                 {
@@ -730,7 +730,7 @@ namespace WpfUsbDfu.Utils
             {
                 Marshal.Copy(temp, 0, ptrTemp, 1);
                 status = DataInteraction.USBDevice_ControlPipeRequest(hdevice, ref controlPipeReq, ptrTemp);
-                DfuStatusStruct dfustatus = new DfuStatusStruct();
+                DfuStatus dfustatus = new DfuStatus();
                 int tryCount = 0;
                 while (true)
                 {
@@ -798,7 +798,7 @@ namespace WpfUsbDfu.Utils
                 Marshal.Copy(temp, 0, ptrTemp, temp.Length);
                 status = DataInteraction.USBDevice_ControlPipeRequest(hdevice, ref controlPipeReq, ptrTemp);
 
-                DfuStatusStruct dfustatus = new DfuStatusStruct();
+                DfuStatus dfustatus = new DfuStatus();
                 int tryCount = 0;
                 while (true)
                 {
@@ -847,7 +847,7 @@ namespace WpfUsbDfu.Utils
         /// <param name="hdevice">设备句柄</param>
         /// <param name="dfustatus">状态结构体</param>
         /// <returns>获取结果</returns>
-        public static bool GetStatus(IntPtr hdevice, ref DfuStatusStruct dfustatus)
+        public static bool GetStatus(IntPtr hdevice, ref DfuStatus dfustatus)
         {
             bool status;
             byte[] temp = new byte[6];
@@ -937,16 +937,5 @@ namespace WpfUsbDfu.Utils
             DfuUpLoad_IDLE = 9,
             DfuError = 10,
         };
-
-        /// <summary>
-        /// DFU返回状态结构
-        /// </summary>
-        public struct DfuStatusStruct
-        {
-            public byte bStatus;
-            public uint bwPollTimeout;
-            public byte bState;
-            public byte iString;
-        }
     }
 }

@@ -70,7 +70,7 @@ namespace WpfUsbDfu.Utils
             byte[] tempBytes = new byte[tempLength];
             // One unmanaged buffer of MaxLength bytes is reused for every chunk and freed in the
             // finally block.
-            IntPtr ptrTemp = Marshal.AllocHGlobal((ushort)MainWindowViewModel.MaxLength);
+            IntPtr ptrTemp = Marshal.AllocHGlobal(MainWindowViewModel.MaxLength);
 
             List<byte> aRByte = new List<byte>();
             try
@@ -218,8 +218,7 @@ namespace WpfUsbDfu.Utils
                 length = 20;
             }
 
-            byte[] readBytes = DfuUpload(hdevice, address, length);   
-            return readBytes;
+            return DfuUpload(hdevice, address, length);
         }
 
         /// <summary>
@@ -316,10 +315,8 @@ namespace WpfUsbDfu.Utils
 
             if (!string.IsNullOrEmpty(address))
             {
-                // Formatting a string with {0:X} leaves it unchanged, so the address must already
-                // be hex text.
-                string addressCurrent = string.Format("{0:X}", address);
-                byte[] bAddress = GetAddressBytes(addressCurrent, dnLAddressNum);
+                // The address must already be hex text.
+                byte[] bAddress = GetAddressBytes(address, dnLAddressNum);
 
                 if (!SetAddress(hdevice, bAddress))
                 {
@@ -392,8 +389,7 @@ namespace WpfUsbDfu.Utils
 
             if (!string.IsNullOrEmpty(address))
             {
-                string addressCurrent = string.Format("{0:X}", address);
-                byte[] bAddress = GetAddressBytes(addressCurrent, dnLAddressNum);
+                byte[] bAddress = GetAddressBytes(address, dnLAddressNum);
 
                 if (!SetAddress(MainWindowViewModel.Pointer, bAddress))
                 {
@@ -868,7 +864,7 @@ namespace WpfUsbDfu.Utils
                 {
                     // The reply is read only when the request succeeded; Length may be changed by
                     // the call to the number of bytes actually received.
-                    Marshal.Copy(ptrTemp, temp, 0, (int)controlPipeReq.Length);
+                    Marshal.Copy(ptrTemp, temp, 0, controlPipeReq.Length);
                 }
             }
             finally

@@ -156,7 +156,7 @@ namespace WpfUsbDfu.Controls
                     return;
                 }
 
-                for (int i = 0; i < wrp_0.ToCharArray().Count(); i++)
+                for (int i = 0; i < wrp_0.Length; i++)
                 {
                     checkBoxes[i].IsChecked = wrp_0[i].ToString().Equals("1");
                 }
@@ -164,7 +164,7 @@ namespace WpfUsbDfu.Controls
                 //WRP9_8
                 string wrp_1 = Convert.ToString(bytes[10], 2).PadLeft(8, '0');//二进制
                 wrp_1 = ReserverStr(wrp_1);
-                for (int i = 0; i < wrp_1.ToCharArray().Count(); i++)
+                for (int i = 0; i < wrp_1.Length; i++)
                 {
                     checkBoxes[i + 8].IsChecked = wrp_1[i].ToString().Equals("1");
                 }
@@ -172,7 +172,7 @@ namespace WpfUsbDfu.Controls
                 //WRP17_16
                 string wrp_2 = Convert.ToString(bytes[12], 2).PadLeft(8, '0');//二进制
                 wrp_2 = ReserverStr(wrp_2);
-                for (int i = 0; i < wrp_2.ToCharArray().Count(); i++)
+                for (int i = 0; i < wrp_2.Length; i++)
                 {
                     checkBoxes[i + 16].IsChecked = wrp_2[i].ToString().Equals("1");
                 }
@@ -180,7 +180,7 @@ namespace WpfUsbDfu.Controls
                 //WRP25_24
                 string wrp_3 = Convert.ToString(bytes[14], 2).PadLeft(8, '0');//二进制
                 wrp_3 = ReserverStr(wrp_3);
-                for (int i = 0; i < wrp_3.ToCharArray().Count(); i++)
+                for (int i = 0; i < wrp_3.Length; i++)
                 {
                     checkBoxes[i + 24].IsChecked = wrp_3[i].ToString().Equals("1");
                 }
@@ -233,8 +233,7 @@ namespace WpfUsbDfu.Controls
         // 比特反转
         private char BitReversed(char bit)
         {
-            char reverse = bit == '1' ? '0' : '1';
-            return reverse;
+            return bit == '1' ? '0' : '1';
         }
         // OB升级
         private void BtnUpdata_Click(object sender, RoutedEventArgs e)
@@ -267,11 +266,11 @@ namespace WpfUsbDfu.Controls
                  USBDeviceUtils.ReconnectDevice();
                  // Controls may only be touched on the UI thread. Invoke blocks until the re-read
                  // finishes, so the message below appears after the view is refreshed.
-                 this.Dispatcher.Invoke(new Action(() =>
+                 this.Dispatcher.Invoke(() =>
                  {
                      this.LdCustom.IsRunning = false;
                      InitView();
-                 }));
+                 });
                  if (ok)
                  {
                      MessageShows.MessageShowsInfo(MainWindow.rm.GetString("Info2"));
@@ -496,11 +495,11 @@ namespace WpfUsbDfu.Controls
                 // As with Update, the device is reconnected and the view is re-read regardless of
                 // the result.
                 USBDeviceUtils.ReconnectDevice();
-                this.Dispatcher.Invoke(new Action(() =>
+                this.Dispatcher.Invoke(() =>
                 {
                     InitView();
                     this.LdCustom.IsRunning = false;
-                }));
+                });
                 if (ok)
                 {
                     MainWindowViewModel.Logger.Info(MainWindow.rm.GetString("Info3"));
@@ -537,7 +536,7 @@ namespace WpfUsbDfu.Controls
             }
             try
             {
-                byte value = Convert.ToByte(s, 16);
+                Convert.ToByte(s, 16);
             }
             catch
             {
@@ -572,7 +571,7 @@ namespace WpfUsbDfu.Controls
             }
             try
             {
-                byte value = Convert.ToByte(s, 16);
+                Convert.ToByte(s, 16);
             }
             catch
             {

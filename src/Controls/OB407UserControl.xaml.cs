@@ -170,7 +170,7 @@ namespace WpfUsbDfu.Controls
                         {
                             return;
                         }
-                        for (int i = 0; i < temp1.Count(); i++)
+                        for (int i = 0; i < temp1.Length; i++)
                         {
                             checkBoxes[i].IsChecked = temp1[i].ToString().Equals("1");
                         }

@@ -305,8 +305,7 @@ namespace WpfUsbDfu.Controls
         {
             // Anything other than '1' becomes '1', so callers must pass only '0' or '1'
             // characters.
-            char result = (bit == '1') ? '0' : '1';
-            return result;
+            return bit == '1' ? '0' : '1';
         }
 
         /// <summary>
@@ -344,11 +343,11 @@ namespace WpfUsbDfu.Controls
                 USBDeviceUtils.ReconnectDevice();
                 // Invoke blocks until the refresh finishes, and the message box is shown
                 // afterwards from the worker thread.
-                Dispatcher.Invoke(new Action(() =>
+                Dispatcher.Invoke(() =>
                 {
                     LdCustom.IsRunning = false;
                     InitView();
-                }));
+                });
                 if (optionResult)
                 {
                     MessageShows.MessageShowsInfo(MainWindow.rm.GetString("Info2"));
@@ -527,12 +526,12 @@ namespace WpfUsbDfu.Controls
                 {
                     flag = USBDeviceUtils.DfuDnload(string.Empty, dnloadData, true, 0, false);
                 }
-                this.Dispatcher.Invoke(new Action(() =>
+                this.Dispatcher.Invoke(() =>
                 {
                     USBDeviceUtils.ReconnectDevice();
                     InitView();
                     LdCustom.IsRunning = false;
-                }));
+                });
                 if (flag)
                 {
                     MainWindowViewModel.Logger.Info(MainWindow.rm.GetString("Info3"));

@@ -159,7 +159,7 @@ namespace WpfUsbDfu.SubPage
                 bool isExist = false;
                 foreach (ComboBoxItem item in CmbPort.Items)
                 {
-                    if (MainWindowViewModel.Devices[i].Content.ToString() == ((ComboBoxItem)item).Content.ToString())
+                    if (MainWindowViewModel.Devices[i].Content.ToString() == item.Content.ToString())
                     {
                         isExist = true;
                     }
@@ -180,7 +180,7 @@ namespace WpfUsbDfu.SubPage
                     return;
                 }
                 if (MainWindowViewModel.Pointer != IntPtr.Zero &&
-                    (IntPtr)MainWindowViewModel.Devices[i].Point == MainWindowViewModel.Pointer)
+                    MainWindowViewModel.Devices[i].Point == MainWindowViewModel.Pointer)
                 {
                     ((ComboBoxItem)CmbPort.Items[i]).IsSelected = true;
                     tag = true;

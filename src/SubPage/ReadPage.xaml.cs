@@ -742,14 +742,13 @@ namespace WpfUsbDfu.SubPage
         /// <param name="text">修改的数据</param>
         /// <param name="address">修改数据的地址</param>
         /// <param name="arrayLength">数据长度</param>
-        /// <param name="startAddressPage">页起始地址</param>
+        /// <param name="startAddress">页起始地址</param>
         /// <returns></returns>
-        private byte[] UpdateData(string header, string text, int address, int arrayLength, int startAddressPage)
+        private byte[] UpdateData(string header, string text, int address, int arrayLength, int startAddress)
         {
             // The whole block is read back before anything is erased, so the erase-and-rewrite in
             // the callers restores every byte except the edited one. An empty read returns an
             // empty array, which every caller treats as failure before it erases.
-            int startAddress = startAddressPage;
             //拷贝数据
             byte[] vs = USBDeviceUtils.DfuUpload(MainWindowViewModel.Pointer, startAddress.ToString("X2"), arrayLength);
             if (vs.Length < 1 || vs == null)

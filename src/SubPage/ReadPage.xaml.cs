@@ -352,7 +352,7 @@ namespace WpfUsbDfu.SubPage
             {
                 arrayLength = 16 * 1024;
                 //前四个扇区
-                if (address >= 0x08000000 &&
+                if (address >= DataInteraction.APM32F072StartAdress &&
                     address < 0x08010000)
                 {
                     for (int j = 0; j < 4; j++)

@@ -227,8 +227,8 @@ namespace WpfUsbDfu.SubPage
             // is not applied.
             if (DgReadData.Columns.Count > 0)
             {
-                DataGridTextColumn HyperLinkcolumn = DgReadData.Columns[0] as DataGridTextColumn;
-                HyperLinkcolumn.Foreground = new SolidColorBrush(Color.FromRgb(22, 160, 133));
+                DataGridTextColumn addressColumn = DgReadData.Columns[0] as DataGridTextColumn;
+                addressColumn.Foreground = new SolidColorBrush(Color.FromRgb(22, 160, 133));
             }
         }
 
@@ -772,35 +772,35 @@ namespace WpfUsbDfu.SubPage
 
             //将修改的数据进行对应位置处理
             DataConvert m_Dc = new DataConvert();
-            byte[] fuckArray = m_Dc.StrToHexByte(text);
+            byte[] textBytes = m_Dc.StrToHexByte(text);
 
             // When the read length is a multiple of 4, the edit has already been padded to 8
             // digits, so fewer than 4 bytes means the input cannot form a word. It is rejected as
             // an empty array.
-            if (fuckArray.Length < 4 && Convert.ToInt32(DataLength.Text, 16) % 4 == 0)
+            if (textBytes.Length < 4 && Convert.ToInt32(DataLength.Text, 16) % 4 == 0)
             {
                 return new byte[0];
             }
 
-            if (fuckArray.Length < 4 && Convert.ToInt32(DataLength.Text, 16) % 4 != 0)
+            if (textBytes.Length < 4 && Convert.ToInt32(DataLength.Text, 16) % 4 != 0)
             {
                 // Partial writes of 1 to 3 bytes happen only when the read length is not a
                 // multiple of 4. These bytes keep their parsed order and are not reversed.
-                switch (fuckArray.Length)
+                switch (textBytes.Length)
                 {
                     case 0:
                         return new byte[0];
                     case 1:
-                        vs[realAddress] = fuckArray[0];
+                        vs[realAddress] = textBytes[0];
                         break;
                     case 2:
-                        vs[realAddress + 1] = fuckArray[1];
-                        vs[realAddress] = fuckArray[0];
+                        vs[realAddress + 1] = textBytes[1];
+                        vs[realAddress] = textBytes[0];
                         break;
                     case 3:
-                        vs[realAddress + 2] = fuckArray[2];
-                        vs[realAddress + 1] = fuckArray[1];
-                        vs[realAddress] = fuckArray[0];
+                        vs[realAddress + 2] = textBytes[2];
+                        vs[realAddress + 1] = textBytes[1];
+                        vs[realAddress] = textBytes[0];
                         break;
                 }
             }
@@ -809,10 +809,10 @@ namespace WpfUsbDfu.SubPage
                 // Four or more bytes are stored in reverse order, so the first parsed byte goes to
                 // realAddress + 3. Text is capped at 8 hex digits, so no more than four bytes
                 // reach here.
-                vs[realAddress] = fuckArray[3];
-                vs[realAddress + 1] = fuckArray[2];
-                vs[realAddress + 2] = fuckArray[1];
-                vs[realAddress + 3] = fuckArray[0];
+                vs[realAddress] = textBytes[3];
+                vs[realAddress + 1] = textBytes[2];
+                vs[realAddress + 2] = textBytes[1];
+                vs[realAddress + 3] = textBytes[0];
             }
 
             return vs;

@@ -129,7 +129,7 @@ namespace WpfUsbDfu.Controls
                 // bit numbers: bits 0, 1, 2, 4, 5 and 6. Bits 3 and 7 are not shown, and updating
                 // always writes them as 1.
                 string formattedBinary = Convert.ToString(bytes[2], 2).PadLeft(8, '0');//二进制
-                formattedBinary = ReserverStr(formattedBinary);
+                formattedBinary = ReverseStr(formattedBinary);
                 this.ChbSW.IsChecked = formattedBinary[0].ToString().Equals("1");
                 this.ChbStop.IsChecked = formattedBinary[1].ToString().Equals("1");
                 this.ChbSTDBY.IsChecked = formattedBinary[2].ToString().Equals("1");
@@ -147,7 +147,7 @@ namespace WpfUsbDfu.Controls
 
                 //WRP1_0
                 string wrp_0 = Convert.ToString(bytes[8], 2).PadLeft(8, '0');//二进制
-                wrp_0 = ReserverStr(wrp_0);
+                wrp_0 = ReverseStr(wrp_0);
                 // Without all 32 containers, the offset loops below would index past the list.
                 // This can happen if the item containers are not generated yet or the device is
                 // not APM32F072.
@@ -163,7 +163,7 @@ namespace WpfUsbDfu.Controls
 
                 //WRP9_8
                 string wrp_1 = Convert.ToString(bytes[10], 2).PadLeft(8, '0');//二进制
-                wrp_1 = ReserverStr(wrp_1);
+                wrp_1 = ReverseStr(wrp_1);
                 for (int i = 0; i < wrp_1.Length; i++)
                 {
                     checkBoxes[i + 8].IsChecked = wrp_1[i].ToString().Equals("1");
@@ -171,7 +171,7 @@ namespace WpfUsbDfu.Controls
 
                 //WRP17_16
                 string wrp_2 = Convert.ToString(bytes[12], 2).PadLeft(8, '0');//二进制
-                wrp_2 = ReserverStr(wrp_2);
+                wrp_2 = ReverseStr(wrp_2);
                 for (int i = 0; i < wrp_2.Length; i++)
                 {
                     checkBoxes[i + 16].IsChecked = wrp_2[i].ToString().Equals("1");
@@ -179,7 +179,7 @@ namespace WpfUsbDfu.Controls
 
                 //WRP25_24
                 string wrp_3 = Convert.ToString(bytes[14], 2).PadLeft(8, '0');//二进制
-                wrp_3 = ReserverStr(wrp_3);
+                wrp_3 = ReverseStr(wrp_3);
                 for (int i = 0; i < wrp_3.Length; i++)
                 {
                     checkBoxes[i + 24].IsChecked = wrp_3[i].ToString().Equals("1");
@@ -231,7 +231,7 @@ namespace WpfUsbDfu.Controls
             MainWindowViewModel.Logger.Info(MainWindow.rm.GetString("Info1"));
         }
         // 比特反转
-        private char BitReversed(char bit)
+        private char BitInverted(char bit)
         {
             return bit == '1' ? '0' : '1';
         }
@@ -301,7 +301,7 @@ namespace WpfUsbDfu.Controls
                 string format1Reverse = string.Empty;
                 foreach (var item in format1)
                 {
-                    format1Reverse += BitReversed(item).ToString();
+                    format1Reverse += BitInverted(item).ToString();
                 }
                 byte Reverse1 = Convert.ToByte(format1Reverse, 2);
                 bytes.Add(Reverse1);
@@ -322,7 +322,7 @@ namespace WpfUsbDfu.Controls
 
                 // Reverse before parsing so string index i lands on bit i, which mirrors how
                 // InitView reads this byte.
-                format2 = ReserverStr(format2);
+                format2 = ReverseStr(format2);
                 byte Byte2 = Convert.ToByte(format2, 2);
                 bytes.Add(Byte2);
 
@@ -332,7 +332,7 @@ namespace WpfUsbDfu.Controls
                 // of Byte2. Example: 0x88 becomes 0x77.
                 foreach (var item in format2)
                 {
-                    Format3 += BitReversed(item).ToString();
+                    Format3 += BitInverted(item).ToString();
                 }
 
                 byte Byte3 = Convert.ToByte(Format3, 2);
@@ -347,7 +347,7 @@ namespace WpfUsbDfu.Controls
                 string format5Reverse = string.Empty;
                 foreach (var item in format5)
                 {
-                    format5Reverse += BitReversed(item).ToString();
+                    format5Reverse += BitInverted(item).ToString();
                 }
                 byte Byte5 = Convert.ToByte(format5Reverse, 2);
                 bytes.Add(Byte5);
@@ -361,7 +361,7 @@ namespace WpfUsbDfu.Controls
                 string format7Reverse = string.Empty;
                 foreach (var item in format7)
                 {
-                    format7Reverse += BitReversed(item).ToString();
+                    format7Reverse += BitInverted(item).ToString();
                 }
                 byte Byte7 = Convert.ToByte(format7Reverse, 2);
                 bytes.Add(Byte7);
@@ -377,14 +377,14 @@ namespace WpfUsbDfu.Controls
                     format8 += checkBoxes[i].IsChecked.Value ? "1" : "0";
                 }
 
-                format8 = ReserverStr(format8);
+                format8 = ReverseStr(format8);
                 byte Byte8 = Convert.ToByte(format8, 2);
                 bytes.Add(Byte8);
                 // 9地址：nWRP0-0反码
                 string format9 = string.Empty;
                 foreach (var item in format8)
                 {
-                    format9 += BitReversed(item).ToString();
+                    format9 += BitInverted(item).ToString();
                 }
                 byte Byte9 = Convert.ToByte(format9, 2);
                 bytes.Add(Byte9);
@@ -395,7 +395,7 @@ namespace WpfUsbDfu.Controls
                 {
                     format10 += checkBoxes[i].IsChecked.Value ? "1" : "0";
                 }
-                format10 = ReserverStr(format10);
+                format10 = ReverseStr(format10);
                 byte Byte10 = Convert.ToByte(format10, 2);
                 bytes.Add(Byte10);
 
@@ -403,7 +403,7 @@ namespace WpfUsbDfu.Controls
                 string format11 = string.Empty;
                 foreach (var item in format10)
                 {
-                    format11 += BitReversed(item).ToString();
+                    format11 += BitInverted(item).ToString();
                 }
                 byte Byte11 = Convert.ToByte(format11, 2);
                 bytes.Add(Byte11);
@@ -415,7 +415,7 @@ namespace WpfUsbDfu.Controls
                 {
                     format12 += checkBoxes[i].IsChecked.Value ? "1" : "0";
                 }
-                format12 = ReserverStr(format12);
+                format12 = ReverseStr(format12);
                 byte Byte12 = Convert.ToByte(format12, 2);
                 bytes.Add(Byte12);
 
@@ -423,7 +423,7 @@ namespace WpfUsbDfu.Controls
                 string format13 = string.Empty;
                 foreach (var item in format12)
                 {
-                    format13 += BitReversed(item).ToString();
+                    format13 += BitInverted(item).ToString();
                 }
                 byte Byte13 = Convert.ToByte(format13, 2);
                 bytes.Add(Byte13);
@@ -436,7 +436,7 @@ namespace WpfUsbDfu.Controls
                     format14 += checkBoxes[i].IsChecked.Value ? "1" : "0";
                 }
 
-                format14 = ReserverStr(format14);
+                format14 = ReverseStr(format14);
                 byte Byte14 = Convert.ToByte(format14, 2);
                 bytes.Add(Byte14);
 
@@ -444,7 +444,7 @@ namespace WpfUsbDfu.Controls
                 string format15 = string.Empty;
                 foreach (var item in format14)
                 {
-                    format15 += BitReversed(item).ToString();
+                    format15 += BitInverted(item).ToString();
                 }
                 byte Byte15 = Convert.ToByte(format15, 2);
                 bytes.Add(Byte15);
@@ -462,7 +462,7 @@ namespace WpfUsbDfu.Controls
         /// </summary>
         /// <param name="s">字符串</param>
         /// <returns></returns>
-        private string ReserverStr(string s)
+        private string ReverseStr(string s)
         {
             // Convert.ToString(b, 2) puts the most significant bit first, so reversing makes
             // string index i equal bit i. Example: 0x01 gives "00000001", reversed "10000000", so

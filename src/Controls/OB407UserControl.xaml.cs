@@ -132,9 +132,9 @@ namespace WpfUsbDfu.Controls
                         // The byte becomes eight binary digits and is reversed, so index n holds
                         // bit n. For example, 0xEC gives "11101100", reversed "00110111": level
                         // "11" and the three reset flags all 1.
-                        string jw2 = Convert.ToString(ob[0], 2).PadLeft(8, '0');
-                        jw2 = ReserverStr(jw2);
-                        string level = jw2[2].ToString() + jw2[3].ToString();
+                        string userBits = Convert.ToString(ob[0], 2).PadLeft(8, '0');
+                        userBits = ReverseStr(userBits);
+                        string level = userBits[2].ToString() + userBits[3].ToString();
                         if (level.Equals("10"))
                         {
                             ((ListBoxItem)CmbLevel.Items[0]).IsSelected = true;
@@ -154,15 +154,15 @@ namespace WpfUsbDfu.Controls
 
                         // Index 5 is bit 5 (WDG_SW), index 6 is bit 6 (nRST_STOP), index 7 is bit
                         // 7 (nRST_STDBY).
-                        ChbSW.IsChecked = jw2[5].ToString().Equals("1");
-                        ChbStop.IsChecked = jw2[6].ToString().Equals("1");
-                        ChbSTDBY.IsChecked = jw2[7].ToString().Equals("1");
+                        ChbSW.IsChecked = userBits[5].ToString().Equals("1");
+                        ChbStop.IsChecked = userBits[6].ToString().Equals("1");
+                        ChbSTDBY.IsChecked = userBits[7].ToString().Equals("1");
 
                         List<CheckBox> checkBoxes = ControlUtils.GetChildObjects<CheckBox>(ChbnWRPControls, "");
                         // Bits 0..7 of byte 8 map to WRP0..WRP7, and bits 0..3 of byte 9 map to
                         // WRP8..WRP11.
                         string temp1 = Convert.ToString(ob[8], 2).PadLeft(8, '0');
-                        temp1 = ReserverStr(temp1);
+                        temp1 = ReverseStr(temp1);
 
                         // Fewer than 12 generated boxes means the template is not realised yet or
                         // the device is different, and indexing would go out of range.
@@ -175,7 +175,7 @@ namespace WpfUsbDfu.Controls
                             checkBoxes[i].IsChecked = temp1[i].ToString().Equals("1");
                         }
                         string temp2 = Convert.ToString(ob[9], 2).PadLeft(8, '0');
-                        temp2 = ReserverStr(temp2);
+                        temp2 = ReverseStr(temp2);
                         for (int i = 0; i < 4; i++)
                         {
                             checkBoxes[i + 8].IsChecked = temp2[i].ToString().Equals("1");
@@ -233,7 +233,7 @@ namespace WpfUsbDfu.Controls
         /// </summary>
         /// <param name="bit"></param>
         /// <returns></returns>
-        private char BitReversed(char bit)
+        private char BitInverted(char bit)
         {
             return bit == '1' ? '0' : '1';
         }
@@ -300,21 +300,21 @@ namespace WpfUsbDfu.Controls
             {
                 // Write Option Bytes
                 // 写入Nop=2，nRST_SLEEP和nRST_SYTAND复位和睡眠使能
-                string jw1 = string.Empty;
+                string userBits = string.Empty;
                 // The string is built from bit 7 down to bit 0 and reversed before parsing, so
                 // characters 0..7 are bits 7..0 before the reversal.
-                jw1 += "1";
-                jw1 += "1";
+                userBits += "1";
+                userBits += "1";
                 // The two-character BOR tag lands directly in bits 5..4 of the read layout, for
                 // example "10" with everything else set gives 0b11101xxx.
-                jw1 += (CmbLevel.SelectedValue as ContentControl).Tag == null ? "00" : (CmbLevel.SelectedValue as ContentControl).Tag.ToString();
-                jw1 += "1";
-                jw1 += ChbSW.IsChecked.Value ? "1" : "0";
-                jw1 += ChbStop.IsChecked.Value ? "1" : "0";
-                jw1 += ChbSTDBY.IsChecked.Value ? "1" : "0";
-                jw1 = ReserverStr(jw1);
+                userBits += (CmbLevel.SelectedValue as ContentControl).Tag == null ? "00" : (CmbLevel.SelectedValue as ContentControl).Tag.ToString();
+                userBits += "1";
+                userBits += ChbSW.IsChecked.Value ? "1" : "0";
+                userBits += ChbStop.IsChecked.Value ? "1" : "0";
+                userBits += ChbSTDBY.IsChecked.Value ? "1" : "0";
+                userBits = ReverseStr(userBits);
 
-                byte ob0 = Convert.ToByte(jw1, 2);
+                byte ob0 = Convert.ToByte(userBits, 2);
                 ob.Add(ob0);
 
                 // 写入读写保护
@@ -327,7 +327,7 @@ namespace WpfUsbDfu.Controls
                 string ob0NRR = string.Empty;
                 foreach (var item in ob0NR)
                 {
-                    ob0NRR += BitReversed(item).ToString();
+                    ob0NRR += BitInverted(item).ToString();
                 }
                 byte ob2 = Convert.ToByte(ob0NRR, 2);
                 ob.Add(ob2);
@@ -337,7 +337,7 @@ namespace WpfUsbDfu.Controls
                 string ob1NRR = string.Empty;
                 foreach (var item in ob1NR)
                 {
-                    ob1NRR += BitReversed(item).ToString();
+                    ob1NRR += BitInverted(item).ToString();
                 }
                 byte ob3 = Convert.ToByte(ob1NRR, 2);
                 ob.Add(ob3);
@@ -355,7 +355,7 @@ namespace WpfUsbDfu.Controls
                 {
                     wrp0 += checkBoxes[i].IsChecked.Value ? "1" : "0";
                 }
-                wrp0 = ReserverStr(wrp0);
+                wrp0 = ReverseStr(wrp0);
                 byte ob4 = Convert.ToByte(wrp0, 2);
                 ob.Add(ob4);
 
@@ -369,7 +369,7 @@ namespace WpfUsbDfu.Controls
                 wrp1 += "1";
                 wrp1 += "1";
                 wrp1 += "1";
-                wrp1 = ReserverStr(wrp1);
+                wrp1 = ReverseStr(wrp1);
                 byte ob5 = Convert.ToByte(wrp1, 2);
                 ob.Add(ob5);
 
@@ -378,7 +378,7 @@ namespace WpfUsbDfu.Controls
                 string wrpDD0 = string.Empty;
                 foreach (var item in wrpD0)
                 {
-                    wrpDD0 += BitReversed(item).ToString();
+                    wrpDD0 += BitInverted(item).ToString();
                 }
                 byte ob6 = Convert.ToByte(wrpDD0, 2);
                 ob.Add(ob6);
@@ -387,7 +387,7 @@ namespace WpfUsbDfu.Controls
                 string wrpDD1 = string.Empty;
                 foreach (var item in wrpD1)
                 {
-                    wrpDD1 += BitReversed(item).ToString();
+                    wrpDD1 += BitInverted(item).ToString();
                 }
                 byte ob7 = Convert.ToByte(wrpDD1, 2);
                 ob.Add(ob7);
@@ -409,7 +409,7 @@ namespace WpfUsbDfu.Controls
         /// Reverses the character order, turning an MSB-first binary string into bit-index order
         /// and back.
         /// </summary>
-        private string ReserverStr(string s)
+        private string ReverseStr(string s)
         {
             char[] temp = s.ToArray();
             Array.Reverse(temp);

@@ -146,13 +146,13 @@ namespace WpfUsbDfu.Controls
                 string user_bin = Convert.ToString(optionBytes[1], 2).PadLeft(8, '0');
                 // Convert.ToString gives the most significant bit first; reversing puts bit 0 at
                 // index 0, so each index below equals the bit number.
-                user_bin = ReserverStr(user_bin);
+                user_bin = ReverseStr(user_bin);
                 // WPROT2D 仅占用一位
                 ChbWprot.IsChecked = user_bin[0].ToString().Equals("1");
 
                 // user比特2-5是设置BOR级别的
                 string bor_bin = Convert.ToString(optionBytes[4], 2).PadLeft(8, '0');
-                bor_bin = ReserverStr(bor_bin);
+                bor_bin = ReverseStr(bor_bin);
                 // The first four bits after reversal are bits 0-3 of byte 4, matching the 4-bit
                 // Tags of CmbLevel, e.g. 0x09 reads as "1001" and selects 2.14V.
                 string cmd_level = bor_bin[0] + "" + bor_bin[1] + "" + bor_bin[2] + "" + bor_bin[3];
@@ -191,7 +191,7 @@ namespace WpfUsbDfu.Controls
                 ChbSTDBY.IsChecked = bor_bin[6].ToString().Equals("1");
                 ChbBoot2.IsChecked = bor_bin[7].ToString().Equals("1");
                 string useddata1 = Convert.ToString(optionBytes[5], 2).PadLeft(8, '0');
-                useddata1 = ReserverStr(useddata1);
+                useddata1 = ReverseStr(useddata1);
                 ChbBoot1.IsChecked = useddata1[7].ToString().Equals("1");
 
                 // 获取 WRP控件集合
@@ -201,7 +201,7 @@ namespace WpfUsbDfu.Controls
                 if (ChbWPRPList.Count != 48) { return; }
                 // 展示wrp字节信息,第一个WRP(W4WRPR1)
                 string qByte1 = Convert.ToString(optionBytes[8], 2).PadLeft(8, '0');
-                qByte1 = ReserverStr(qByte1);
+                qByte1 = ReverseStr(qByte1);
                 for (int itemX = 0; itemX < 8; itemX++)
                 {
                     // Checkbox N within a group maps to bit N of that byte because the string was
@@ -210,21 +210,21 @@ namespace WpfUsbDfu.Controls
                 }
                 // 第二个WRP(W4WRPR2)
                 string qByte2 = Convert.ToString(optionBytes[9], 2).PadLeft(8, '0');
-                qByte2 = ReserverStr(qByte2);
+                qByte2 = ReverseStr(qByte2);
                 for (int itemX = 0; itemX < 8; itemX++)
                 {
                     ChbWPRPList[itemX + 8].IsChecked = qByte2[itemX].ToString().Equals("1");
                 }
                 // 第三个WRP(W4WRPR3)
                 string qByte3 = Convert.ToString(optionBytes[12], 2).PadLeft(8, '0');
-                qByte3 = ReserverStr(qByte3);
+                qByte3 = ReverseStr(qByte3);
                 for (int itemX = 0; itemX < 8; itemX++)
                 {
                     ChbWPRPList[itemX + 16].IsChecked = qByte3[itemX].ToString().Equals("1");
                 }
                 // 第四个WRP(W4WRPR4)
                 string qByte4 = Convert.ToString(optionBytes[13], 2).PadLeft(8, '0');
-                qByte4 = ReserverStr(qByte4);
+                qByte4 = ReverseStr(qByte4);
                 for (int itemX = 0; itemX < 8; itemX++)
                 {
                     ChbWPRPList[itemX + 24].IsChecked = qByte4[itemX].ToString().Equals("1");
@@ -232,7 +232,7 @@ namespace WpfUsbDfu.Controls
 
                 // 第五个WRP(WPP2WRPR1)
                 string qByte5 = Convert.ToString(optionBytes[16], 2).PadLeft(8, '0');
-                qByte5 = ReserverStr(qByte5);
+                qByte5 = ReverseStr(qByte5);
                 for (int itemX = 0; itemX < 8; itemX++)
                 {
                     ChbWPRPList[itemX + 32].IsChecked = qByte5[itemX].ToString().Equals("1");
@@ -240,7 +240,7 @@ namespace WpfUsbDfu.Controls
 
                 // 第六个WRP(WPP2WRPR2)
                 string qByte6 = Convert.ToString(optionBytes[17], 2).PadLeft(8, '0');
-                qByte6 = ReserverStr(qByte6);
+                qByte6 = ReverseStr(qByte6);
                 for (int itemX = 0; itemX < 8; itemX++)
                 {
                     ChbWPRPList[itemX + 40].IsChecked = qByte6[itemX].ToString().Equals("1");
@@ -301,7 +301,7 @@ namespace WpfUsbDfu.Controls
         /// </summary>
         /// <param name="bit"></param>
         /// <returns></returns>
-        private char BitReversed(char bit)
+        private char BitInverted(char bit)
         {
             // Anything other than '1' becomes '1', so callers must pass only '0' or '1'
             // characters.
@@ -376,7 +376,7 @@ namespace WpfUsbDfu.Controls
                 // unchecked gives 0xFE.
                 oldByte1Value += ChbWprot.IsChecked == true ? "1" : "0";
                 oldByte1Value += "1111111";
-                oldByte1Value = ReserverStr(oldByte1Value);
+                oldByte1Value = ReverseStr(oldByte1Value);
                 byte old_byte1_Value = Convert.ToByte(oldByte1Value, 2);
                 optionBytes.Add(old_byte1_Value);
                 // 保护字节位反转
@@ -384,7 +384,7 @@ namespace WpfUsbDfu.Controls
                 string new_byte1String = string.Empty;
                 foreach (char bit in old_byte1_string)
                 {
-                    new_byte1String += BitReversed(bit);
+                    new_byte1String += BitInverted(bit);
                 }
                 byte new_byte1Value = Convert.ToByte(new_byte1String, 2);
                 optionBytes.Add(new_byte1Value);
@@ -394,38 +394,38 @@ namespace WpfUsbDfu.Controls
                 string new_byte2_string = string.Empty;
                 foreach (char bit in old_byte2_string)
                 {
-                    new_byte2_string += BitReversed(bit);
+                    new_byte2_string += BitInverted(bit);
                 }
                 byte new_byte2_Value = Convert.ToByte(new_byte2_string, 2);
                 optionBytes.Add(new_byte2_Value);
 
                 // Byte3:UserConfigByte
-                string new_bytet3String = string.Empty;
+                string new_byte3String = string.Empty;
                 // The 4-bit BOR Tag plus four flags make eight characters; after reversal the Tag
                 // lands in bits 0-3, mirroring how InitView reads byte 4.
-                new_bytet3String += ((ContentControl)CmbLevel.SelectedValue).Tag == null ? "0000" : ((ContentControl)CmbLevel.SelectedValue).Tag.ToString();
-                new_bytet3String += ChbSW.IsChecked == true ? "1" : "0";
-                new_bytet3String += ChbStop.IsChecked == true ? "1" : "0";
-                new_bytet3String += ChbSTDBY.IsChecked == true ? "1" : "0";
-                new_bytet3String += ChbBoot2.IsChecked == true ? "1" : "0";
-                new_bytet3String = ReserverStr(new_bytet3String);
-                byte new_bytet3Value = Convert.ToByte(new_bytet3String, 2);
-                optionBytes.Add(new_bytet3Value);
+                new_byte3String += ((ContentControl)CmbLevel.SelectedValue).Tag == null ? "0000" : ((ContentControl)CmbLevel.SelectedValue).Tag.ToString();
+                new_byte3String += ChbSW.IsChecked == true ? "1" : "0";
+                new_byte3String += ChbStop.IsChecked == true ? "1" : "0";
+                new_byte3String += ChbSTDBY.IsChecked == true ? "1" : "0";
+                new_byte3String += ChbBoot2.IsChecked == true ? "1" : "0";
+                new_byte3String = ReverseStr(new_byte3String);
+                byte new_byte3Value = Convert.ToByte(new_byte3String, 2);
+                optionBytes.Add(new_byte3Value);
                 // byte4
                 string new_byte4String = string.Empty;
                 // Only bit 0 carries nBOOT1 after reversal; bits 1-7 are always written as 1, e.g.
                 // checked gives 0xFF and unchecked gives 0xFE.
                 new_byte4String += "1111111";
                 new_byte4String += ChbBoot1.IsChecked == true ? "1" : "0";
-                new_byte4String = ReserverStr(new_byte4String);
+                new_byte4String = ReverseStr(new_byte4String);
                 byte new_byte4Value = Convert.ToByte(new_byte4String, 2);
                 optionBytes.Add(new_byte4Value);
                 // Byte5
-                string old_byte5_string = Convert.ToString(new_bytet3Value, 2).PadLeft(8, '0');
+                string old_byte5_string = Convert.ToString(new_byte3Value, 2).PadLeft(8, '0');
                 string new_byte5_string = string.Empty;
                 foreach (char bit in old_byte5_string)
                 {
-                    new_byte5_string += BitReversed(bit);
+                    new_byte5_string += BitInverted(bit);
                 }
                 byte new_byte5_Value = Convert.ToByte(new_byte5_string, 2);
                 optionBytes.Add(new_byte5_Value);
@@ -434,7 +434,7 @@ namespace WpfUsbDfu.Controls
                 string new_byte6_string = string.Empty;
                 foreach (char bit in old_byte6_string)
                 {
-                    new_byte6_string += BitReversed(bit);
+                    new_byte6_string += BitInverted(bit);
                 }
                 byte new_byte6_Value = Convert.ToByte(new_byte6_string, 2);
                 optionBytes.Add(new_byte6_Value);
@@ -451,7 +451,7 @@ namespace WpfUsbDfu.Controls
                         groupStr += ChbWPRPList[x + i * 8].IsChecked == true ? "1" : "0";
                     }
                     // 如果相应位设置为 1，则实现了闪存区域对应4KB扇区的读出和写入保护
-                    groupStr = ReserverStr(groupStr);
+                    groupStr = ReverseStr(groupStr);
                     strList.Add(groupStr);
                 }
                 // Each pair of groups becomes four bytes: two values then their complements,
@@ -467,7 +467,7 @@ namespace WpfUsbDfu.Controls
                     string newQByteString = string.Empty;
                     foreach (char bit in oldQByteString)
                     {
-                        newQByteString += BitReversed(bit);
+                        newQByteString += BitInverted(bit);
                     }
                     byte newQByteValue = Convert.ToByte(newQByteString, 2);
                     optionBytes.Add(newQByteValue);
@@ -476,7 +476,7 @@ namespace WpfUsbDfu.Controls
                     string newQByteNString = string.Empty;
                     foreach (char bit in oldQByteNString)
                     {
-                        newQByteNString += BitReversed(bit);
+                        newQByteNString += BitInverted(bit);
                     }
                     byte newQByteNValue = Convert.ToByte(newQByteNString, 2);
                     optionBytes.Add(newQByteNValue);
@@ -496,7 +496,7 @@ namespace WpfUsbDfu.Controls
         /// </summary>
         /// <param name="s"></param>
         /// <returns></returns>
-        private string ReserverStr(string s)
+        private string ReverseStr(string s)
         {
             // Plain character reversal; used to convert between most-significant-first strings and
             // bit-index order.
